@@ -1,0 +1,12 @@
+namespace Custom.GarraTo.Enums.Custom.GarraTo.Enums
+{
+    /// <summary>
+    /// Values follow declaration order, so reordering members changes stored or compared numbers.
+    /// </summary>
+    public enum ComunicationTypeEnum
+    {
+        RS232,
+        Ethernet,
+        USB
+    }
+}

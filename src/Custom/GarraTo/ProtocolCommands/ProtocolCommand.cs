@@ -1,0 +1,8 @@
+using System.Collections.Concurrent;
+
+namespace Custom.GarraTo.ProtocolCommands
+{
+    public partial class ProtocolCommand
+    {
+    }
+}
