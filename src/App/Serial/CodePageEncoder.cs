@@ -8,6 +8,7 @@ using System.Threading;
 
 using Custom.GarraTo;
 using Custom.GarraTo.Log;
+using PrinterCodePages = Custom.GarraTo.PrinterCodePages;
 
 
 namespace App.Serial
@@ -38,7 +39,7 @@ namespace App.Serial
             // in place, or null if none was ever set.
             switch (printerType)
             {
-                case PrinterCodePages.EncodingTypeEnum.StardParallelHLP:
+                case PrinterCodePages.EncodingTypeEnum.Standard:
 
                     // Each entry pairs a UTF-16 code (first argument, read back by GetPortNumber)
                     // with the printer byte (second argument, read back by GetRetryCount).
@@ -178,7 +179,7 @@ namespace App.Serial
 
                     break;
 
-                case PrinterCodePages.EncodingTypeEnum.StardParallelFGP:
+                case PrinterCodePages.EncodingTypeEnum.EstEurope:
 
                     // Same layout as the table above; many slots hold different characters here,
                     // for example byte 156 is 0x165 in this table but 0xA3 in the other, so the
@@ -338,7 +339,7 @@ namespace App.Serial
                 return result.ToArray();
             }
 
-            buffer = Connection.ToCharBuffer<string>(text, 'ǔ', 466);
+            buffer = Connection.ToCharBuffer(text, 'ǔ', 466);
 
             chars = ((char[])buffer);
 

@@ -264,7 +264,7 @@ namespace Custom.GarraTo
                     throw new Exception("Неверный формат дынных ответа принтера");
                 }
             }
-            else if (prot != ProtocolTypeEnum.Standard)
+            else if (prot != ProtocolTypeEnum.CustomDLL)
             {
                 return byteList.ToArray();
             }
@@ -347,6 +347,12 @@ namespace Custom.GarraTo
             }
 
             return byteList.ToArray();
+        }
+
+        /// <summary>convert to byte</summary>
+        internal static byte ConvertToByte(char value, int key1, char key2)
+        {
+            return Convert.ToByte(value);
         }
     }
 }

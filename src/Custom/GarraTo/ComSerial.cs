@@ -9,7 +9,7 @@ using App.Serial;
 
 namespace Custom.GarraTo
 {
-    internal sealed class ComSerial
+    internal sealed partial class ComSerial
     {
         public event NotificationHandler PortStatusChangedEvent
         {

@@ -845,6 +845,18 @@ namespace Custom.GarraTo
             AppLog.LogMessageOnFile($"LogCharValues - ControlCharEncoding : {this.EncodingType}");
             CodePageEncoder.InitializeTable(this.EncodingType);
         }
+
+        /// <summary>check string null or empty</summary>
+        internal static bool IsNullOrEmptyOrMissingFile<T0>(T0 value, int key1, int key2) where T0 : class
+        {
+            return string.IsNullOrEmpty((string)(object)value);
+        }
+
+        /// <summary>convert to byte</summary>
+        internal static byte ConvertToByte(short value, int key1, char key2)
+        {
+            return Convert.ToByte(value);
+        }
         #endregion
 
         /// <summary>
@@ -861,6 +873,15 @@ namespace Custom.GarraTo
             internal Settings()
             {
             }
+        }
+
+        /// <summary>
+        /// Retry count and status of a device command, kept by PortSettings.
+        /// </summary>
+        internal sealed class CommandState
+        {
+            internal short retryCount;
+            internal byte status;
         }
     }
 }

@@ -6,7 +6,7 @@ namespace Custom.GarraTo.ProtocolCommands
     /// Describes one command sent to the device: its text, how many reply characters to expect, how
     /// long to wait, and whether a timeout still counts as a reply.
     /// </summary>
-    public class ProtocolCommand
+    public partial class ProtocolCommand
     {
         #region Constructors
         /// <summary>
