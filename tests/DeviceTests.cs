@@ -130,6 +130,8 @@ namespace GarraTo.Tests
             // "KM270-1-V1.00" expects 0x06 bytes after the ACK.
             Assert.Equal("+<010KM", WriteRead(device, "KM270-1-V1.00"));
             Assert.Equal("+", WriteRead(device, "AB"));
+            // From tests/ProtocolCommands.txt: "ABCD 0x0B True 9", 11 bytes, the whole frame.
+            Assert.Equal(Echo("030ABCD"), WriteRead(device, "ABCD"));
             Assert.Equal(0, device.CEFClose());
         }
 

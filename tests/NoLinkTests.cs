@@ -1,4 +1,9 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
 using Custom.GarraTo;
+using Custom.GarraTo.Enums;
+using Custom.GarraTo.Log;
 using Custom.GarraTo.ProtocolCommands;
 using Xunit;
 
@@ -7,7 +12,7 @@ using Xunit;
 namespace GarraTo.Tests
 {
     /// <summary>
-    /// What needs no device: the command table, and the answers with no link open.
+    /// What needs no device: the command table, the answers with no link open, and the log.
     /// </summary>
     public class NoLinkTests
     {
@@ -27,6 +32,18 @@ namespace GarraTo.Tests
         }
 
         [Fact]
+        public void CommandFileInTheWorkingDirectoryIsRead()
+        {
+            // tests/ProtocolCommands.txt holds "ABCD 0x0B True 9".
+            ProtocolCommand command = ProtocolCommandList.GetPotocolCommand("abcd");
+
+            Assert.Equal("ABCD", command.Command);
+            Assert.Equal(11, command.ResponseLength);
+            Assert.True(command.ResponseOnTimeout);
+            Assert.Equal(9, command.Timeout);
+        }
+
+        [Fact]
         public void WithNoLinkOpenWriteAndReadAnswer106AndCloseAnswers201()
         {
             SerialDevice device = new SerialDevice();
@@ -41,6 +58,42 @@ namespace GarraTo.Tests
         public void VersionIsTheFileVersionOfTheLibrary()
         {
             Assert.Equal(typeof(SerialDevice).Assembly.GetName().Version.ToString(), new SerialDevice().CEFGetVersion());
+        }
+
+        [Fact]
+        public void LogPutsEachEntryOnItsOwnLineWithA24HourStampAndNothingAtLevelNone()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            SerialDevice device = new SerialDevice();
+            try
+            {
+                AppLog.LogPath = Path.Combine(folder, "on");
+                device.LogLevel = LogLevelEnum.Medium;
+                string hourBefore = DateTime.Now.ToString("HH");
+                Assert.Equal(106, device.CEFWrite("X"));
+                string hourAfter = DateTime.Now.ToString("HH");
+
+                string[] lines = File.ReadAllLines(AppLog.LogPath + ".log");
+                Assert.True(lines.Length >= 2);
+                Assert.EndsWith("] : LogPortWrite - Command : X", lines[0]);
+                Assert.EndsWith("] : LogPortWriteResult : 106", lines[lines.Length - 1]);
+                foreach (string line in lines)
+                {
+                    Match stamp = Regex.Match(line, @"^\[\d{4}-\d{2}-\d{2} (\d{2}):\d{2}:\d{2}\] : ");
+                    Assert.True(stamp.Success, line);
+                    Assert.Contains(stamp.Groups[1].Value, new[] { hourBefore, hourAfter });
+                }
+
+                AppLog.LogPath = Path.Combine(folder, "off");
+                device.LogLevel = LogLevelEnum.None;
+                device.CEFWrite("X");
+                Assert.False(File.Exists(AppLog.LogPath + ".log"));
+            }
+            finally
+            {
+                device.LogLevel = LogLevelEnum.None;
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

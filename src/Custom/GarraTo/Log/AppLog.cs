@@ -42,9 +42,7 @@ namespace Custom.GarraTo.Log
             // until LogLevel is set.
             if (LogLevel != LogLevelEnum.None)
             {
-                // The hh format gives a 12-hour clock with no AM/PM marker, so 01:00 and 13:00
-                // both print as 01.
-                message = "[" + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss") + "] : " + message;            
+                message = "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] : " + message;            
             }
             
             if (LogLevel != LogLevelEnum.None)
@@ -65,9 +63,7 @@ namespace Custom.GarraTo.Log
 
                     using (StreamWriter writer = new StreamWriter(LogPath + ".log", true))
                     {
-                        // No newline is added, so each message runs on from the last unless the
-                        // caller ends it with one.
-                        writer.Write(message);
+                        writer.WriteLine(message);
                         writer.Close();
                     }
                 }

@@ -133,7 +133,7 @@ namespace Custom.GarraTo.ProtocolCommands
 
             // Resolved against the process working directory, not the folder of the executable. A
             // process started from another directory will not find the file.
-            string sFilePath = string.Format("{0}\\{1}", Environment.CurrentDirectory, "ProtocolCommands.txt");
+            string sFilePath = Path.Combine(Environment.CurrentDirectory, "ProtocolCommands.txt");
 
             // Without the file, only the built-in table is used.
             if (File.Exists(sFilePath) == false)
@@ -215,7 +215,8 @@ namespace Custom.GarraTo.ProtocolCommands
 
             if (oRegex.IsMatch(sLocalValue.Substring(0, sLocalValue.IndexOfAny(oSeparators, 0))))
             {
-                oLocalCommand.ResponseLength = sLocalValue.Substring(0, sLocalValue.IndexOfAny(oSeparators, 0)).Length;
+                // The reply length is a count of bytes written in hex: 0x10 gives 16.
+                oLocalCommand.ResponseLength = Convert.ToInt32(oRegex.Match(sLocalValue).Groups[1].Value, 16);
 
                 sLocalValue = sLocalValue.Substring(sLocalValue.IndexOfAny(oSeparators, 0)).Trim(oSeparators);
             }
