@@ -110,7 +110,7 @@ namespace Custom.GarraTo
                 Printer printer = printerList.Find(p => p.Model == deviceLabel);
                 if (printer != null)
                 {
-                    // No buffer, so every byte read is one taken from the node and poll stays true.
+                    // No buffer: a byte not yet read stays in the node, where poll sees it.
                     device = new FileStream(printer.Node, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 0);
                     retVal = (int)ErrorListEnum.OPERATION_OK;
                 }
