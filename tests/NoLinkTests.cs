@@ -34,13 +34,20 @@ namespace GarraTo.Tests
         [Fact]
         public void CommandFileInTheWorkingDirectoryIsRead()
         {
-            // tests/ProtocolCommands.txt holds "ABCD 0x0B True 9".
+            // tests/ProtocolCommands.txt holds a comment line, "ABCD 0x0B True 9", and two lines
+            // that end early: "EFGH 0x0C" and "IJKL 0x0D True".
             ProtocolCommand command = ProtocolCommandList.GetPotocolCommand("abcd");
 
             Assert.Equal("ABCD", command.Command);
             Assert.Equal(11, command.ResponseLength);
             Assert.True(command.ResponseOnTimeout);
             Assert.Equal(9, command.Timeout);
+
+            Assert.Equal(12, ProtocolCommandList.GetPotocolCommand("EFGH").ResponseLength);
+            command = ProtocolCommandList.GetPotocolCommand("IJKL");
+            Assert.Equal(13, command.ResponseLength);
+            Assert.True(command.ResponseOnTimeout);
+            Assert.Equal(0, command.Timeout);
         }
 
         [Fact]

@@ -152,8 +152,8 @@ namespace Custom.GarraTo.ProtocolCommands
 
                 ProtocolCommand oCommand = GetTokenFrom(cmdRequestList[nIndex]);
 
-                // Blank lines, the "[Commands]" header and lines shorter than four characters
-                // yield null and are dropped.
+                // Blank lines, the "[Commands]" header, lines shorter than four characters and
+                // lines that do not start with a four-character name yield null and are dropped.
                 if (oCommand != null)
                     oList.Add(oCommand as ProtocolCommand);
 
@@ -197,7 +197,7 @@ namespace Custom.GarraTo.ProtocolCommands
             Regex oRegex = new Regex(@"^[A-Za-z0-9]{4}");
 
             if (!oRegex.IsMatch(sLocalValue.Substring(0, 4)))
-                return oLocalCommand;
+                return null;
 
             // File commands are always exactly four characters. Because matching compares whole
             // strings, they can only match incoming text that is four characters long, never the
@@ -213,12 +213,17 @@ namespace Custom.GarraTo.ProtocolCommands
 
             oRegex = new Regex(@"^0x([A-Fa-f0-9]+)");
 
-            if (oRegex.IsMatch(sLocalValue.Substring(0, sLocalValue.IndexOfAny(oSeparators, 0))))
+            // The last field on the line has no separator after it and runs to the line's end.
+            int nFieldEnd = sLocalValue.IndexOfAny(oSeparators, 0);
+            if (nFieldEnd < 0)
+                nFieldEnd = sLocalValue.Length;
+
+            if (oRegex.IsMatch(sLocalValue.Substring(0, nFieldEnd)))
             {
                 // The reply length is a count of bytes written in hex: 0x10 gives 16.
                 oLocalCommand.ResponseLength = Convert.ToInt32(oRegex.Match(sLocalValue).Groups[1].Value, 16);
 
-                sLocalValue = sLocalValue.Substring(sLocalValue.IndexOfAny(oSeparators, 0)).Trim(oSeparators);
+                sLocalValue = sLocalValue.Substring(nFieldEnd).Trim(oSeparators);
             }
 
             if (string.IsNullOrEmpty(sLocalValue))
@@ -226,11 +231,15 @@ namespace Custom.GarraTo.ProtocolCommands
 
             oRegex = new Regex(@"^True|False");
 
-            if (oRegex.IsMatch(sLocalValue.Substring(0, sLocalValue.IndexOfAny(oSeparators, 0))))
-            {
-                oLocalCommand.ResponseOnTimeout = Convert.ToBoolean(sLocalValue.Substring(0, sLocalValue.IndexOfAny(oSeparators, 0)));
+            nFieldEnd = sLocalValue.IndexOfAny(oSeparators, 0);
+            if (nFieldEnd < 0)
+                nFieldEnd = sLocalValue.Length;
 
-                sLocalValue = sLocalValue.Substring(sLocalValue.IndexOfAny(oSeparators, 0)).Trim(oSeparators);
+            if (oRegex.IsMatch(sLocalValue.Substring(0, nFieldEnd)))
+            {
+                oLocalCommand.ResponseOnTimeout = Convert.ToBoolean(sLocalValue.Substring(0, nFieldEnd));
+
+                sLocalValue = sLocalValue.Substring(nFieldEnd).Trim(oSeparators);
             }
 
             if (string.IsNullOrEmpty(sLocalValue))
