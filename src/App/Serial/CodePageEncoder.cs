@@ -236,7 +236,7 @@ namespace App.Serial
                             new PortSettings(0xce, 215),
                             new PortSettings(0xcf, 216),
                             new PortSettings(0xd0, 209),
-                            new PortSettings(0x11a, 177),
+                            new PortSettings(0x11a, 165),
                             new PortSettings(0xd2, 227),
                             new PortSettings(0xd3, 224),
                             new PortSettings(0xd4, 226),
@@ -461,7 +461,7 @@ namespace App.Serial
             }
 
             // Reverse lookup by printer byte, also first match wins. In the FGP table 0x11A is
-            // listed for both 177 and 177, so only the first is reached; a byte with no entry
+            // listed for both 165 and 177, so either byte decodes to 0x11A; a byte with no entry
             // decodes to 63 ('?').
             for (index = 0; index < charMap.Length; index++)
             {
