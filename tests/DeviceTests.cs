@@ -87,6 +87,13 @@ namespace GarraTo.Tests
             Assert.Equal(Echo("010KM270-3A-V1.00 *"), WriteRead(device, "KM270-3A-V1.00 *"));
             Assert.True(watch.ElapsedMilliseconds < 4000, watch.ElapsedMilliseconds.ToString());
 
+            // With the Custom protocol the frame does not count toward the reply length:
+            // "KM270-1-V1.00" expects 0x06 bytes after the echoed frame, and none come.
+            device.CurrentProtocol = ProtocolTypeEnum.Custom;
+            Assert.Equal(0, device.CEFWrite("KM270-1-V1.00"));
+            Assert.Equal(201, device.CEFRead("KM270-1-V1.00", out string response));
+            Assert.Equal(string.Empty, response);
+
             Assert.Equal(0, device.CEFClose());
             Assert.False(IsOpened(device, link));
         }

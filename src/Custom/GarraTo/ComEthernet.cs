@@ -305,10 +305,10 @@ namespace Custom.GarraTo
                     }
                 } while (bytesRead < hasResponse.ResponseLength);
 
-                // The list holds the acknowledgement plus the reply, so a full answer has
-                // ResponseLength + 1 bytes; e.g. with ResponseLength 4 fewer than 5 bytes is an
+                // Only the bytes read after the acknowledgement (and, with the Custom protocol,
+                // after the frame) count; e.g. with ResponseLength 4 fewer than 4 of them is an
                 // error unless ResponseOnTimeout is set.
-                if (byteList.Count < (hasResponse.ResponseLength + 1) && !hasResponse.ResponseOnTimeout)
+                if (bytesRead < hasResponse.ResponseLength && !hasResponse.ResponseOnTimeout)
                 {
                     throw new Exception("Принтер неожиданно отключился");
                 }

@@ -465,10 +465,9 @@ namespace Custom.GarraTo
                     }
                 }
 
-                // The + 1 accounts for the acknowledge byte already in ret; with the Custom
-                // protocol the frame bytes also count, so this check can pass before
-                // ResponseLength payload bytes have arrived.
-                if (ret.Count < protCommand.ResponseLength + 1 && !protCommand.ResponseOnTimeout)
+                // Only the bytes read after the acknowledge (and, with the Custom protocol, after
+                // the frame) count toward ResponseLength.
+                if (received < protCommand.ResponseLength && !protCommand.ResponseOnTimeout)
                 {
                     throw new Exception("Error invalid response.");
                 }

@@ -203,9 +203,9 @@ namespace Custom.GarraTo
 
             if (ackReceived && protCommand != null)
             {
-                ReadBytes(ret, protCommand.ResponseLength, respOnTimeout, start1, tmpLen);
+                int received = ReadBytes(ret, protCommand.ResponseLength, respOnTimeout, start1, tmpLen);
 
-                if (ret.Count < protCommand.ResponseLength + 1 && !protCommand.ResponseOnTimeout)
+                if (received < protCommand.ResponseLength && !protCommand.ResponseOnTimeout)
                 {
                     throw new Exception("Error invalid response.");
                 }
@@ -229,9 +229,9 @@ namespace Custom.GarraTo
 
         /// <summary>
         /// Adds up to count bytes until the deadline; with respOnTimeout, about 11 empty polls of
-        /// 10 ms in a row end it early.
+        /// 10 ms in a row end it early. Returns how many were added.
         /// </summary>
-        private void ReadBytes(List<byte> ret, int count, bool respOnTimeout, DateTime start, int timeout)
+        private int ReadBytes(List<byte> ret, int count, bool respOnTimeout, DateTime start, int timeout)
         {
             int received = 0;
             int conta = 0;
@@ -252,6 +252,7 @@ namespace Custom.GarraTo
                     }
                 }
             }
+            return received;
         }
     }
 }
