@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Custom.GarraTo;
 using Custom.GarraTo.Enums;
 using Custom.GarraTo.PrinterCodePages;
@@ -169,6 +171,41 @@ namespace GarraTo.Tests
             Assert.False(device.SerialPortIsOpened);
             Assert.Equal(201, device.CEFOpenUSB("KM999"));
             Assert.False(device.USBPortIsOpened);
+        }
+
+        [Fact]
+        public void EthernetReplyWithShortPausesIsReadWhole()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                // "KM270-3A-V1.00 *" answers on timeout, up to 0x24 bytes: ACK, then four parts
+                // of 9 bytes, each after a pause of 40 ms.
+                Task.Run(() =>
+                {
+                    using TcpClient client = listener.AcceptTcpClient();
+                    NetworkStream stream = client.GetStream();
+                    while (stream.ReadByte() != 3)
+                    {
+                    }
+                    stream.WriteByte(6);
+                    for (int part = 0; part < 4; part++)
+                    {
+                        Thread.Sleep(40);
+                        stream.Write(Encoding.ASCII.GetBytes("ABCDEFGHI"));
+                    }
+                });
+                SerialDevice device = Device();
+                Assert.Equal(0, device.CEFOpenEthUnSafe("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+
+                Assert.Equal("+" + string.Concat(Enumerable.Repeat("ABCDEFGHI", 4)), WriteRead(device, "KM270-3A-V1.00 *"));
+                Assert.Equal(0, device.CEFClose());
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]

@@ -286,6 +286,7 @@ namespace Custom.GarraTo
 
                     if (netStream.DataAvailable)
                     {
+                        idleCount = 0;
                         responseByte = CodePageEncoder.EncodeCodePoint(netStream.ReadByte());
                         bytesRead++;
                         byteList.Add(Convert.ToByte(responseByte));
