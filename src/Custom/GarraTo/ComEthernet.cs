@@ -80,7 +80,8 @@ namespace Custom.GarraTo
         internal bool Connect()
         {
             bool result = false;
-            // A new TcpClient is created on every attempt, replacing any earlier one.
+            // A new TcpClient is created on every attempt; any earlier one is closed first.
+            clientSocket?.Close();
             clientSocket = new TcpClient();
             try
             {
