@@ -1,11 +1,14 @@
 using System;
 using System.IO.Ports;
+using System.Net.Sockets;
+using System.Xml.Serialization;
 using System.Collections.Generic;
 using Custom.GarraTo.ProtocolCommands;
 using Custom.GarraTo.Log;
 using Custom.GarraTo.Enums;
 using System.Threading;
 using App.Serial;
+using Custom;
 
 namespace Custom.GarraTo
 {

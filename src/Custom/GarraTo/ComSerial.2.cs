@@ -1,9 +1,0 @@
-using System.IO.Ports;
-using System.Xml.Serialization;
-
-namespace Custom.GarraTo
-{
-    partial class ComSerial
-    {
-    }
-}
