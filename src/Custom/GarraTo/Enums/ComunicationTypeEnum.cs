@@ -1,4 +1,4 @@
-namespace Custom.GarraTo.Enums.Custom.GarraTo.Enums
+namespace Custom.GarraTo.Enums
 {
     /// <summary>
     /// Values follow declaration order, so reordering members changes stored or compared numbers.
