@@ -41,8 +41,8 @@ namespace App.Serial
             {
                 case PrinterCodePages.EncodingTypeEnum.Standard:
 
-                    // Each entry pairs a UTF-16 code (first argument, read back by GetPortNumber)
-                    // with the printer byte (second argument, read back by GetRetryCount).
+                    // Each entry pairs a UTF-16 code (first argument, read back by GetCharCode)
+                    // with the printer byte (second argument, read back by GetPrinterByte).
                     // Example: 0xE0 maps to 133 here, and 133 decodes back to 0xE0.
                     charMap =
                         new PortSettings[]
@@ -441,9 +441,9 @@ namespace App.Serial
             // with the same value is never reached when encoding.
             for (index = 0; index < charMap.Length; index++)
             {
-                if (charMap[index].GetPortNumber() == code)
+                if (charMap[index].GetCharCode() == code)
                 {
-                    return charMap[index].GetRetryCount();
+                    return charMap[index].GetPrinterByte();
                 }
             }
 
@@ -465,9 +465,9 @@ namespace App.Serial
             // decodes to 63 ('?').
             for (index = 0; index < charMap.Length; index++)
             {
-                if (charMap[index].GetRetryCount() == code)
+                if (charMap[index].GetPrinterByte() == code)
                 {
-                    return charMap[index].GetPortNumber();
+                    return charMap[index].GetCharCode();
                 }
             }
 

@@ -8,26 +8,26 @@ using Custom.GarraTo;
 namespace App.Serial
 {
     /// <summary>
-    /// holds retry count and status of a device command and offers small helpers
+    /// holds one char map entry, a UTF-16 char code and its printer byte, and offers small helpers
     /// </summary>
     internal sealed class PortSettings
     {
         private SerialDevice.CommandState state = new SerialDevice.CommandState();
 
-        public PortSettings(short retryCount, byte status)
+        public PortSettings(short charCode, byte printerByte)
         {
-            this.state.retryCount = retryCount;
-            this.state.status = status;
+            this.state.charCode = charCode;
+            this.state.printerByte = printerByte;
         }
 
-        public short GetPortNumber()
+        public short GetCharCode()
         {
-            return this.state.retryCount;
+            return this.state.charCode;
         }
 
-        public byte GetRetryCount()
+        public byte GetPrinterByte()
         {
-            return this.state.status;
+            return this.state.printerByte;
         }
 
         /// <summary>get network stream</summary>

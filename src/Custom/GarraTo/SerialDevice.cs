@@ -876,12 +876,12 @@ namespace Custom.GarraTo
         }
 
         /// <summary>
-        /// Retry count and status of a device command, kept by PortSettings.
+        /// A UTF-16 char code and the printer byte it maps to, kept by PortSettings.
         /// </summary>
         internal sealed class CommandState
         {
-            internal short retryCount;
-            internal byte status;
+            internal short charCode;
+            internal byte printerByte;
         }
     }
 }
