@@ -334,7 +334,7 @@ namespace App.Serial
 
             // Returns an empty array, not null, when this check is true, so callers can always use
             // the result's Length.
-            if (SerialDevice.IsNullOrEmptyOrMissingFile<string>(text, 716, 720))
+            if (SerialDevice.IsNullOrEmpty<string>(text, 716, 720))
             {
                 return result.ToArray();
             }

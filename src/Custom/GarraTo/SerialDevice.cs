@@ -847,7 +847,7 @@ namespace Custom.GarraTo
         }
 
         /// <summary>check string null or empty</summary>
-        internal static bool IsNullOrEmptyOrMissingFile<T0>(T0 value, int key1, int key2) where T0 : class
+        internal static bool IsNullOrEmpty<T0>(T0 value, int key1, int key2) where T0 : class
         {
             return string.IsNullOrEmpty((string)(object)value);
         }
