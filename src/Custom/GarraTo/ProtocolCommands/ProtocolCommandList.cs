@@ -18,12 +18,12 @@ namespace Custom.GarraTo.ProtocolCommands
         /// Stays null unless the file exists and yields at least one entry. The lookup treats null
         /// as "no file table".
         /// </summary>
-        private static ProtocolCommand[] oReceiveCommand;
+        private static ProtocolCommand[] oFileCommands;
         /// <summary>
         /// The built-in table is always filled, so the lookup can use it as the fallback without a
         /// null check.
         /// </summary>
-        private static ProtocolCommand[] oSendCommand;
+        private static ProtocolCommand[] oBuiltInCommands;
 
         /// <summary>
         /// Runs once, on first use of the class. An exception thrown while reading or parsing the
@@ -35,7 +35,7 @@ namespace Custom.GarraTo.ProtocolCommands
             // Several texts appear more than once with different values. The lookup is a linear
             // search that stops at the first match, so only the earliest entry for a given text is
             // ever returned. Moving entries in this list changes which one is used.
-            oSendCommand = new ProtocolCommand[] {
+            oBuiltInCommands = new ProtocolCommand[] {
                 new ProtocolCommand("KM270-3A-V1.00"					, 0x0A, false	, 7)
                 ,new ProtocolCommand("KM270-3A-V1.00 *"					, 0x24, true	, 7)
                 ,new ProtocolCommand("KM270-6-V1.00"					, 0x3D, false	, 7)
@@ -163,7 +163,7 @@ namespace Custom.GarraTo.ProtocolCommands
             // If the file has no usable line, the file table stays null rather than becoming an
             // empty array.
             if (oList.Count > 0)
-                oReceiveCommand = oList.ToArray();
+                oFileCommands = oList.ToArray();
         }
         /// <summary>
         /// Parses one line of the form "NAME 0x.. True|False timeout", separated by spaces or tabs.
@@ -264,20 +264,20 @@ namespace Custom.GarraTo.ProtocolCommands
             // Logs the raw text before matching, so unmatched input is still recorded.
             AppLog.LogMessageOnFile($"Command received => {cmdText}");
 
-            if (oReceiveCommand != null)
+            if (oFileCommands != null)
             {
-                if (oReceiveCommand.Length > 0)
+                if (oFileCommands.Length > 0)
                 {
-                    for (int index = 0; index < oReceiveCommand.Length; index++)
+                    for (int index = 0; index < oFileCommands.Length; index++)
                     {
                         // Comparing ToUpper of both sides makes the match case-insensitive. The
                         // texts must still be equal in full, including spaces, so "km270-1-v1.00 "
                         // with a trailing space does not match.
-                        if (oReceiveCommand[index].Command.ToUpper() == cmdText.ToUpper())
+                        if (oFileCommands[index].Command.ToUpper() == cmdText.ToUpper())
                         {
-                            AppLog.LogMessageOnFile(string.Format("Real Command {0}", oReceiveCommand[index].Command, oReceiveCommand[index].ResponseLength, oReceiveCommand[index].ResponseOnTimeout, oReceiveCommand[index].Timeout));
+                            AppLog.LogMessageOnFile(string.Format("Real Command {0}", oFileCommands[index].Command, oFileCommands[index].ResponseLength, oFileCommands[index].ResponseOnTimeout, oFileCommands[index].Timeout));
 
-                            return oReceiveCommand[index] as ProtocolCommand;
+                            return oFileCommands[index] as ProtocolCommand;
                         }
                     }
                 }
@@ -285,13 +285,13 @@ namespace Custom.GarraTo.ProtocolCommands
 
             // Reached when there is no file table or it has no match. Because the search stops at
             // the first hit, a duplicated text always resolves to its earliest entry.
-            for (int index = 0; index < oSendCommand.Length; index++)
+            for (int index = 0; index < oBuiltInCommands.Length; index++)
             {
-                if (oSendCommand[index].Command.ToUpper() == cmdText.ToUpper())
+                if (oBuiltInCommands[index].Command.ToUpper() == cmdText.ToUpper())
                 {
-                    AppLog.LogMessageOnFile(string.Format("Real Command {0}", oSendCommand[index].Command, oSendCommand[index].ResponseLength, oSendCommand[index].ResponseOnTimeout, oSendCommand[index].Timeout));
+                    AppLog.LogMessageOnFile(string.Format("Real Command {0}", oBuiltInCommands[index].Command, oBuiltInCommands[index].ResponseLength, oBuiltInCommands[index].ResponseOnTimeout, oBuiltInCommands[index].Timeout));
 
-                    return oSendCommand[index] as ProtocolCommand;
+                    return oBuiltInCommands[index] as ProtocolCommand;
                 }
             }
 
