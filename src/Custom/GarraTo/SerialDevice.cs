@@ -352,10 +352,10 @@ namespace Custom.GarraTo
             // The full open sends an empty command and waits for its reply as a link check. An
             // open port whose device gives no valid reply counts as a failure.
             int retCOM = CEFOpenUnSafe(baudRate, dataBits, stopBits, parity, portName, handshake, dtr, rts);
-            if (retCOM == 0)
+            if (retCOM == (int)ErrorListEnum.OPERATION_OK)
             {
                 retCOM = CEFWrite(writeCommand);
-                if (retCOM == 0)
+                if (retCOM == (int)ErrorListEnum.OPERATION_OK)
                 {
                     string cefReadCommand;
                     retCOM = CEFRead(writeCommand, out cefReadCommand);
@@ -363,7 +363,7 @@ namespace Custom.GarraTo
             }
             // On any failure, a serial port that did open is closed again, so callers are never
             // left with a half-open link.
-            if (retCOM != 0)
+            if (retCOM != (int)ErrorListEnum.OPERATION_OK)
             {
                 // CEFClose closes the first open link it finds. Because the UnSafe open refuses to
                 // run while another link is open, that link is this serial port.
@@ -402,7 +402,7 @@ namespace Custom.GarraTo
             // effect at the next open.
             GarraTo_SetCOMCharValues();
 
-            int retCOM = 201;
+            int retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
 
             // Makes sure the link objects exist before the IsOpened and Connected checks below
             // read them.
@@ -412,22 +412,22 @@ namespace Custom.GarraTo
             // 102 (Ethernet) or 103 (USB) and the serial port is left untouched.
             if (EthernetPortIsOpened)
             {
-                retCOM = 102;
+                retCOM = (int)ErrorListEnum.ETH_PORT_ALREADY_OPENED;
             }
 
             else if (USBPortIsOpened)
             {
-                retCOM = 103;
+                retCOM = (int)ErrorListEnum.USB_PORT_ALREADY_OPENED;
             }
 
             //open com port
             else if (serial.OpenPort(baudRate, dataBits, stopBits, parity, portName, handshake, dtr, rts))
             {
-                retCOM = 0;
+                retCOM = (int)ErrorListEnum.OPERATION_OK;
             }
             else
             {
-                retCOM = 201;
+                retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
             }
 
             AppLog.LogMessageOnFile($"LogSerialPortOpenUnSafeResult : {retCOM}");
@@ -446,16 +446,16 @@ namespace Custom.GarraTo
             string writeCommand = string.Empty;
 
             int retCOM = CEFOpenEthUnSafe(ipAdress, port);
-            if (retCOM == 0)
+            if (retCOM == (int)ErrorListEnum.OPERATION_OK)
             {
                 retCOM = CEFWrite(writeCommand);
-                if (retCOM == 0)
+                if (retCOM == (int)ErrorListEnum.OPERATION_OK)
                 {
                     string cefReadCommand;
                     retCOM = CEFRead(writeCommand, out cefReadCommand);
                 }
             }
-            if (retCOM != 0)
+            if (retCOM != (int)ErrorListEnum.OPERATION_OK)
             {
                 if (EthernetPortIsOpened)
                 {
@@ -479,7 +479,7 @@ namespace Custom.GarraTo
             // For Serial Write 
             GarraTo_SetCOMCharValues();
 
-            int retCOM = 201;
+            int retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
 
             #region Control
 
@@ -494,21 +494,21 @@ namespace Custom.GarraTo
             // connection is attempted.
             if (SerialPortIsOpened)
             {
-                retCOM = 101;
+                retCOM = (int)ErrorListEnum.SERIAL_PORT_ALREADY_OPENED;
             }
             else if (USBPortIsOpened)
             {
-                retCOM = 103;
+                retCOM = (int)ErrorListEnum.USB_PORT_ALREADY_OPENED;
             }
             else
             {
                 if (settings.ethernetPort.Connect())
                 {
-                    retCOM = 0;
+                    retCOM = (int)ErrorListEnum.OPERATION_OK;
                 }
                 else
                 {
-                    retCOM = 201;
+                    retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
                 }
             }
             #endregion
@@ -528,16 +528,16 @@ namespace Custom.GarraTo
             string writeCommand = string.Empty;
 
             int retCOM = CEFOpenUSBUnSafe(deviceLabel);
-            if (retCOM == 0)
+            if (retCOM == (int)ErrorListEnum.OPERATION_OK)
             {
                 retCOM = CEFWrite(writeCommand);
-                if (retCOM == 0)
+                if (retCOM == (int)ErrorListEnum.OPERATION_OK)
                 {
                     string cefReadCommand;
                     retCOM = CEFRead(writeCommand, out cefReadCommand);
                 }
             }
-            if (retCOM != 0)
+            if (retCOM != (int)ErrorListEnum.OPERATION_OK)
             {
                 if (USBPortIsOpened)
                 {
@@ -560,7 +560,7 @@ namespace Custom.GarraTo
             // For Serial Write
             GarraTo_SetCOMCharValues();
 
-            int retCOM = 201;
+            int retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
 
             GenerateObject();
 
@@ -570,21 +570,21 @@ namespace Custom.GarraTo
             // open Ethernet link.
             if (SerialPortIsOpened)
             {
-                retCOM = 101;
+                retCOM = (int)ErrorListEnum.SERIAL_PORT_ALREADY_OPENED;
             }
 
             else if (EthernetPortIsOpened)
             {
-                retCOM = 102;
+                retCOM = (int)ErrorListEnum.ETH_PORT_ALREADY_OPENED;
             }
 
             else if (com_USB.OpenDevice(deviceLabel) != 0)
             {
-                retCOM = 201;
+                retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
             }
             else
             {
-                retCOM = 0;
+                retCOM = (int)ErrorListEnum.OPERATION_OK;
             }
 
 
@@ -605,7 +605,7 @@ namespace Custom.GarraTo
         {
             AppLog.LogMessageOnFile("LogPortClose");
 
-            int retCOM = 201;
+            int retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
 
             #region Control
 
@@ -613,20 +613,20 @@ namespace Custom.GarraTo
             // is closed. A link whose close call returns false also gives 201.
             if (SerialPortIsOpened && serial.ClosePort())
             {
-                retCOM = 0;
+                retCOM = (int)ErrorListEnum.OPERATION_OK;
             }
             else if (EthernetPortIsOpened && settings.ethernetPort.CloseConnection())
             {
-                retCOM = 0;
+                retCOM = (int)ErrorListEnum.OPERATION_OK;
             }
             //USB Prnter Device Close
             else if (USBPortIsOpened && com_USB.CloseConnection())
             {
-                retCOM = 0;
+                retCOM = (int)ErrorListEnum.OPERATION_OK;
             }
             else
             {
-                retCOM = 201;
+                retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
             }
 
 
@@ -650,7 +650,7 @@ namespace Custom.GarraTo
         public int CEFWrite(string command)
         {
             AppLog.LogMessageOnFile($"LogPortWrite - Command : {command}");
-            int retCOM = 201;
+            int retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
             bool writeis = false;
             // The number is consumed even if the write fails afterwards, so a failed write still
             // advances the sequence.
@@ -677,7 +677,7 @@ namespace Custom.GarraTo
             else
             {
                 // Returns before the final logging block, so this result is logged here.
-                retCOM = 106;
+                retCOM = (int)ErrorListEnum.PORT_NOT_OPENED;
                 AppLog.LogMessageOnFile($"LogPortWriteResult : {retCOM}");
                 return retCOM;
             }
@@ -686,11 +686,11 @@ namespace Custom.GarraTo
 
             if (writeis)
             {
-                retCOM = 0; //Write Success
+                retCOM = (int)ErrorListEnum.OPERATION_OK; //Write Success
             }
             else
             {
-                retCOM = 201;
+                retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
             }
             AppLog.LogMessageOnFile($"LogPortWriteResult : {retCOM}");
 
@@ -717,7 +717,7 @@ namespace Custom.GarraTo
 
             // If the link returns no bytes without throwing, the result stays 201 and the response
             // stays empty.
-            int retCOM = 201;
+            int retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
             try
             {
                 #region Control
@@ -738,7 +738,7 @@ namespace Custom.GarraTo
                 {
                     strWriteReadByte = null;
                     commandResponse = string.Empty;
-                    retCOM = 106;
+                    retCOM = (int)ErrorListEnum.PORT_NOT_OPENED;
                     AppLog.LogMessageOnFile($"LogPortReadResult ResponseStr:{commandResponse} - CommCode:{retCOM}");
                     return retCOM;
                 }
@@ -749,7 +749,7 @@ namespace Custom.GarraTo
             {
                 strWriteReadByte = null;
                 commandResponse = string.Empty;
-                retCOM = 203;
+                retCOM = (int)ErrorListEnum.TIMEOUT;
                 AppLog.LogMessageOnFile(ex);
                 AppLog.LogMessageOnFile("LogPortReadResult TimeoutException");
                 return retCOM;
@@ -758,7 +758,7 @@ namespace Custom.GarraTo
             {
                 strWriteReadByte = null;
                 commandResponse = string.Empty;
-                retCOM = 201;
+                retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
                 AppLog.LogMessageOnFile(ex);
                 AppLog.LogMessageOnFile($"LogPortReadResult ResponseStr:{commandResponse} - CommCode:{retCOM}");
                 return retCOM;
@@ -804,7 +804,7 @@ namespace Custom.GarraTo
                 }
 
                 commandResponse = commandResponseStr.ToString();
-                retCOM = 0;
+                retCOM = (int)ErrorListEnum.OPERATION_OK;
 
                 AppLog.LogMessageOnFile($"LogPortReadResult ResponseStr:{commandResponse} - CommCode:{retCOM}");
             }
