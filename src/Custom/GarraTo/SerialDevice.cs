@@ -259,24 +259,24 @@ namespace Custom.GarraTo
             // encoded command text, kept modulo 100. With message 5 and an empty command, '0'(48)
             // + '5'(53) + '0'(48) = 149, and 149 % 100 = 49, so the frame is STX "05" "0" "49"
             // ETX.
-            int ettop = 0;
+            int checksum = 0;
             foreach (var b in msgWriteCount.ToString())
             {
                 int byteVal = b;
-                ettop += byteVal;
+                checksum += byteVal;
             }
-            ettop += zero;
+            checksum += zero;
             foreach (char c in commandText)
             {
                 // Command characters are summed in their code page encoding so the checksum
                 // matches the bytes actually sent. The number field and the '0' are plain ASCII
                 // digits, so their char values are used directly.
-                ettop += CodePageEncoder.EncodeChar(c);
+                checksum += CodePageEncoder.EncodeChar(c);
             }
 
             // The modulo keeps the checksum in the range 0 to 99, so the two-digit padding below
             // always gives exactly two characters.
-            ettop %= 100;
+            checksum %= 100;
 
             //STX
             sintax = stx
@@ -284,7 +284,7 @@ namespace Custom.GarraTo
                   + zero
                   + commandText;
             //ETX
-            sintax += ettop.ToString().PadLeft(2, '0') + etx;
+            sintax += checksum.ToString().PadLeft(2, '0') + etx;
 
             // The whole frame is encoded with the table set up by GarraTo_SetCOMCharValues. The
             // Open methods load that table, so it must be loaded before the first write.
@@ -651,11 +651,11 @@ namespace Custom.GarraTo
         {
             AppLog.LogMessageOnFile($"LogPortWrite - Command : {command}");
             int retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
-            bool writeis = false;
+            bool written = false;
             // The number is consumed even if the write fails afterwards, so a failed write still
             // advances the sequence.
-            int numberInNumbers = NextResponseIndex();
-            var msgcommand = CommandSintaxGenerate(numberInNumbers.ToString(), command);
+            int messageNumber = NextResponseIndex();
+            var msgcommand = CommandSintaxGenerate(messageNumber.ToString(), command);
 
             #region Control
 
@@ -664,15 +664,15 @@ namespace Custom.GarraTo
             // written to.
             if (SerialPortIsOpened)
             {
-                writeis = this.serial.WriteData(msgcommand);
+                written = this.serial.WriteData(msgcommand);
             }
             else if (EthernetPortIsOpened)
             {
-                writeis = this.settings.ethernetPort.WriteData(msgcommand);
+                written = this.settings.ethernetPort.WriteData(msgcommand);
             }
             else if (USBPortIsOpened)
             {
-                writeis = this.com_USB.WriteData(msgcommand);
+                written = this.com_USB.WriteData(msgcommand);
             }
             else
             {
@@ -684,7 +684,7 @@ namespace Custom.GarraTo
 
             #endregion
 
-            if (writeis)
+            if (written)
             {
                 retCOM = (int)ErrorListEnum.OPERATION_OK; //Write Success
             }
@@ -711,7 +711,7 @@ namespace Custom.GarraTo
         public int CEFRead(string command, out string commandResponse)
         {
             AppLog.LogMessageOnFile($"LogPortRead - Command : {command}");
-            byte[] strWriteReadByte = null;
+            byte[] replyBytes = null;
             StringBuilder commandResponseStr = new StringBuilder();
             commandResponse = string.Empty;
 
@@ -724,19 +724,19 @@ namespace Custom.GarraTo
 
                 if (SerialPortIsOpened)
                 {
-                    strWriteReadByte = this.serial.ReadData(command, CurrentProtocol);
+                    replyBytes = this.serial.ReadData(command, CurrentProtocol);
                 }
                 else if (EthernetPortIsOpened)
                 {
-                    strWriteReadByte = this.settings.ethernetPort.ReadData(command, CurrentProtocol);
+                    replyBytes = this.settings.ethernetPort.ReadData(command, CurrentProtocol);
                 }
                 else if (USBPortIsOpened)
                 {
-                    strWriteReadByte = this.com_USB.ReadData(command, CurrentProtocol);
+                    replyBytes = this.com_USB.ReadData(command, CurrentProtocol);
                 }
                 else
                 {
-                    strWriteReadByte = null;
+                    replyBytes = null;
                     commandResponse = string.Empty;
                     retCOM = (int)ErrorListEnum.PORT_NOT_OPENED;
                     AppLog.LogMessageOnFile($"LogPortReadResult ResponseStr:{commandResponse} - CommCode:{retCOM}");
@@ -747,7 +747,7 @@ namespace Custom.GarraTo
             }
             catch (TimeoutException ex)
             {
-                strWriteReadByte = null;
+                replyBytes = null;
                 commandResponse = string.Empty;
                 retCOM = (int)ErrorListEnum.TIMEOUT;
                 AppLog.LogMessageOnFile(ex);
@@ -756,7 +756,7 @@ namespace Custom.GarraTo
             }
             catch (Exception ex)
             {
-                strWriteReadByte = null;
+                replyBytes = null;
                 commandResponse = string.Empty;
                 retCOM = (int)ErrorListEnum.OPERATION_NOT_OK;
                 AppLog.LogMessageOnFile(ex);
@@ -764,14 +764,14 @@ namespace Custom.GarraTo
                 return retCOM;
             }
 
-            if (strWriteReadByte != null)
+            if (replyBytes != null)
             {
-                for (int i = 0; i < strWriteReadByte.Length; i++)
+                for (int i = 0; i < replyBytes.Length; i++)
                 {
                     // Protocol control bytes are replaced by the configured display characters.
                     // When a character is '\0' (the constructor default), that byte is left out of
                     // the response.
-                    switch (strWriteReadByte[i])
+                    switch (replyBytes[i])
                     {
                         case (byte)2://STX
                             if (CharSTX != 0)
@@ -798,7 +798,7 @@ namespace Custom.GarraTo
                         default:
                             // All other bytes become the char with the same numeric value. The
                             // encoding table is not applied to replies.
-                            commandResponseStr.Append((char)(strWriteReadByte[i]));
+                            commandResponseStr.Append((char)(replyBytes[i]));
                             break;
                     }
                 }
