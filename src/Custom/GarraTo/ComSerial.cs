@@ -347,7 +347,7 @@ namespace Custom.GarraTo
             // An unknown command gives null here, and the read then falls back to MINIMUM_TIMEOUT
             // and skips the response-length phase.
             ProtocolCommand protCommand = ProtocolCommandList.GetPotocolCommand(command);
-            int tmpLen = MINIMUM_TIMEOUT;
+            int timeout = MINIMUM_TIMEOUT;
             bool respOnTimeout = false;
 
             if (protCommand != null)
@@ -355,7 +355,7 @@ namespace Custom.GarraTo
                 // Timeout is in seconds and is turned into milliseconds, and the wait never drops
                 // below MINIMUM_TIMEOUT; for example, 3 s gives max(8000, 3000) = 8000 ms and 12 s
                 // gives 12000 ms.
-                tmpLen = Math.Max(MINIMUM_TIMEOUT, protCommand.Timeout * 1000);
+                timeout = Math.Max(MINIMUM_TIMEOUT, protCommand.Timeout * 1000);
                 respOnTimeout = protCommand.ResponseOnTimeout;
             }
 
@@ -366,7 +366,7 @@ namespace Custom.GarraTo
             {
                 //Check timeout
                 TimeSpan diff = DateTime.Now - start1;
-                if (diff.TotalMilliseconds >= tmpLen)
+                if (diff.TotalMilliseconds >= timeout)
                 {
                     break;
                 }
@@ -383,14 +383,14 @@ namespace Custom.GarraTo
 
             // The first byte is always kept in the result, so callers see the acknowledge or
             // refusal byte at index 0; a value of 6 marks an acknowledge.
-            short tries = Convert.ToInt16(comPort.ReadByte());
-            ret.Add(Convert.ToByte(tries));
-            if (tries == 6)
+            short firstByte = Convert.ToInt16(comPort.ReadByte());
+            ret.Add(Convert.ToByte(firstByte));
+            if (firstByte == 6)
             {
                 ackReceived = true;
             }
 
-            // The deadline restarts after the first byte, so later phases get a fresh tmpLen
+            // The deadline restarts after the first byte, so later phases get a fresh timeout
             // window.
             start1 = DateTime.Now;
 
@@ -403,7 +403,7 @@ namespace Custom.GarraTo
                     while (comPort.BytesToRead == 0)
                     {
                         //Check timeout
-                        if (DateTime.Now.Subtract(start1).TotalMilliseconds >= tmpLen)
+                        if (DateTime.Now.Subtract(start1).TotalMilliseconds >= timeout)
                         {
                             break;
                         }
@@ -433,31 +433,31 @@ namespace Custom.GarraTo
             }
 
             int received = 0;
-            int conta = 0;
+            int idleCount = 0;
 
             // An acknowledged command that is not in the command list returns only the bytes read
             // so far, with no length check.
             if (ackReceived && protCommand != null)
             {
                 // Both the frame-end wait and this loop share start1, so the response bytes get
-                // only what is left of tmpLen after the frame end arrived.
-                while (received < protCommand.ResponseLength && DateTime.Now.Subtract(start1).TotalMilliseconds < tmpLen)
+                // only what is left of timeout after the frame end arrived.
+                while (received < protCommand.ResponseLength && DateTime.Now.Subtract(start1).TotalMilliseconds < timeout)
                 {
                     if (comPort.BytesToRead != 0)
                     {
-                        conta = 0;
+                        idleCount = 0;
                         short value = Convert.ToInt16(comPort.ReadByte());
                         received++;
                         ret.Add(Convert.ToByte(value));
                     }
                     else if (respOnTimeout)
                     {
-                        // conta counts consecutive empty polls and is reset whenever a byte
+                        // idleCount counts consecutive empty polls and is reset whenever a byte
                         // arrives; about 11 empty polls of 10 ms each end the read early for
                         // commands that answer on timeout.
-                        conta++;
+                        idleCount++;
                         System.Threading.Thread.Sleep(10);
-                        if (conta > 10)
+                        if (idleCount > 10)
                         {
                             break;
                         }
@@ -479,20 +479,20 @@ namespace Custom.GarraTo
             {
                 // Without an acknowledge, up to five more bytes are collected, for example an
                 // error reply, bounded by the same deadline.
-                while (received < 5 && DateTime.Now.Subtract(start1).TotalMilliseconds < tmpLen)
+                while (received < 5 && DateTime.Now.Subtract(start1).TotalMilliseconds < timeout)
                 {
                     if (comPort.BytesToRead != 0)
                     {
-                        conta = 0;
+                        idleCount = 0;
                         short value = Convert.ToInt16(comPort.ReadByte());
                         received++;
                         ret.Add(Convert.ToByte(value));
                     }
                     else if (respOnTimeout)
                     {
-                        conta++;
+                        idleCount++;
                         System.Threading.Thread.Sleep(10);
-                        if (conta > 10)
+                        if (idleCount > 10)
                         {
                             break;
                         }

@@ -168,16 +168,16 @@ namespace Custom.GarraTo
         {
             List<byte> ret = new List<byte>();
             ProtocolCommand protCommand = ProtocolCommandList.GetPotocolCommand(command);
-            int tmpLen = MINIMUM_TIMEOUT;
+            int timeout = MINIMUM_TIMEOUT;
             bool respOnTimeout = false;
 
             if (protCommand != null)
             {
-                tmpLen = Math.Max(MINIMUM_TIMEOUT, protCommand.Timeout * 1000);
+                timeout = Math.Max(MINIMUM_TIMEOUT, protCommand.Timeout * 1000);
                 respOnTimeout = protCommand.ResponseOnTimeout;
             }
 
-            if (!WaitForData(DateTime.Now, tmpLen))
+            if (!WaitForData(DateTime.Now, timeout))
             {
                 throw new TimeoutException("Waiting answer response timeout! Command: " + command);
             }
@@ -189,7 +189,7 @@ namespace Custom.GarraTo
             if (prot == ProtocolTypeEnum.Custom)
             {
                 bool stop = false;
-                while (!stop && WaitForData(start1, tmpLen))
+                while (!stop && WaitForData(start1, timeout))
                 {
                     ret.Add(Convert.ToByte(device.ReadByte()));
                     stop = ret[ret.Count - 1] == 3;
@@ -203,7 +203,7 @@ namespace Custom.GarraTo
 
             if (ackReceived && protCommand != null)
             {
-                int received = ReadBytes(ret, protCommand.ResponseLength, respOnTimeout, start1, tmpLen);
+                int received = ReadBytes(ret, protCommand.ResponseLength, respOnTimeout, start1, timeout);
 
                 if (received < protCommand.ResponseLength && !protCommand.ResponseOnTimeout)
                 {
@@ -212,7 +212,7 @@ namespace Custom.GarraTo
             }
             else if (!ackReceived)
             {
-                ReadBytes(ret, 5, respOnTimeout, start1, tmpLen);
+                ReadBytes(ret, 5, respOnTimeout, start1, timeout);
             }
 
             return ret.ToArray();
@@ -234,19 +234,19 @@ namespace Custom.GarraTo
         private int ReadBytes(List<byte> ret, int count, bool respOnTimeout, DateTime start, int timeout)
         {
             int received = 0;
-            int conta = 0;
+            int idleCount = 0;
             while (received < count && DateTime.Now.Subtract(start).TotalMilliseconds < timeout)
             {
                 if (DataAvailable)
                 {
-                    conta = 0;
+                    idleCount = 0;
                     ret.Add(Convert.ToByte(device.ReadByte()));
                     received++;
                 }
                 else
                 {
                     Thread.Sleep(10);
-                    if (respOnTimeout && ++conta > 10)
+                    if (respOnTimeout && ++idleCount > 10)
                     {
                         break;
                     }
