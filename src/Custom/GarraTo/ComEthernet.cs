@@ -176,30 +176,30 @@ namespace Custom.GarraTo
         /// </summary>
         internal byte[] ReadData(string command, ProtocolTypeEnum prot)
         {
-            bool responseWasComplete = false;
+            bool ackReceived = false;
             List<byte> byteList = new List<byte>();
             // Commands missing from the table keep the 8000 ms limit and no reply length, so only
             // the acknowledgement phase applies to them.
-            ProtocolCommand hasResponse = ProtocolCommandList.GetPotocolCommand(command);
+            ProtocolCommand protCommand = ProtocolCommandList.GetPotocolCommand(command);
             int ComDelayMiliseconds = MINIMUM_TIMEOUT;
             bool responseOnTimeout = false;
 
-            if (hasResponse != null)
+            if (protCommand != null)
             {
                 // Timeout in the command table is in seconds; the wait is never shorter than
                 // MINIMUM_TIMEOUT, e.g. 3 s gives 8000 ms and 10 s gives 10000 ms.
-                ComDelayMiliseconds = Math.Max((hasResponse.Timeout * 1000), MINIMUM_TIMEOUT);
-                responseOnTimeout = hasResponse.ResponseOnTimeout;
+                ComDelayMiliseconds = Math.Max((protCommand.Timeout * 1000), MINIMUM_TIMEOUT);
+                responseOnTimeout = protCommand.ResponseOnTimeout;
             }
 
-            DateTime startSrartingTime = DateTime.Now;
+            DateTime startTime = DateTime.Now;
             short responseByte;
 
             // Waits until the first reply byte arrives or the per-command limit runs out, polling
             // every 10 ms; only the one-byte acknowledgement is awaited here.
             while (!netStream.DataAvailable)
             {
-                TimeSpan diffResult = DateTime.Now.Subtract(startSrartingTime);
+                TimeSpan diffResult = DateTime.Now.Subtract(startTime);
                 if (diffResult.TotalMilliseconds >= ComDelayMiliseconds)
                 {
                     break;
@@ -221,12 +221,12 @@ namespace Custom.GarraTo
             // declared reply length read below.
             if (responseByte == 0X06)//6
             {
-                responseWasComplete = true;
+                ackReceived = true;
             }
 
             // The time limit restarts after the first byte, so each later phase gets its own full
             // window, not the remainder of the first one.
-            startSrartingTime = DateTime.Now;
+            startTime = DateTime.Now;
 
             // In the Custom protocol the reply is read until a byte equal to 3 arrives; silence
             // for a whole window ends the reply as malformed.
@@ -238,7 +238,7 @@ namespace Custom.GarraTo
                 {
                     while (!netStream.DataAvailable)
                     {
-                        TimeSpan diffRespResult = DateTime.Now.Subtract(startSrartingTime);
+                        TimeSpan diffRespResult = DateTime.Now.Subtract(startTime);
                         if (diffRespResult.TotalMilliseconds >= ComDelayMiliseconds)
                         {
                             break;
@@ -275,11 +275,11 @@ namespace Custom.GarraTo
 
             // For an acknowledged command with a known entry, up to ResponseLength more bytes are
             // read.
-            if (responseWasComplete && hasResponse != null)
+            if (ackReceived && protCommand != null)
             {
                 do
                 {
-                    TimeSpan diffResult2 = DateTime.Now.Subtract(startSrartingTime);
+                    TimeSpan diffResult2 = DateTime.Now.Subtract(startTime);
                     if (diffResult2.TotalMilliseconds >= ComDelayMiliseconds)
                     {
                         break;
@@ -305,21 +305,21 @@ namespace Custom.GarraTo
                     {
                         Thread.Sleep(10);
                     }
-                } while (bytesRead < hasResponse.ResponseLength);
+                } while (bytesRead < protCommand.ResponseLength);
 
                 // Only the bytes read after the acknowledgement (and, with the Custom protocol,
                 // after the frame) count; e.g. with ResponseLength 4 fewer than 4 of them is an
                 // error unless ResponseOnTimeout is set.
-                if (bytesRead < hasResponse.ResponseLength && !hasResponse.ResponseOnTimeout)
+                if (bytesRead < protCommand.ResponseLength && !protCommand.ResponseOnTimeout)
                 {
                     throw new Exception("Принтер неожиданно отключился");
                 }
             }
-            else if (!responseWasComplete)
+            else if (!ackReceived)
             {
                 while (bytesRead < 5)
                 {
-                    TimeSpan diffResult3 = DateTime.Now.Subtract(startSrartingTime);
+                    TimeSpan diffResult3 = DateTime.Now.Subtract(startTime);
                     if (diffResult3.TotalMilliseconds >= ComDelayMiliseconds)
                     {
                         break;
