@@ -327,7 +327,6 @@ namespace App.Serial
         public static byte[] EncodeString(string text)
         {
             short code;
-            object buffer;
             char[] chars;
             int index;
             List<byte> result = new List<byte>();
@@ -339,9 +338,7 @@ namespace App.Serial
                 return result.ToArray();
             }
 
-            buffer = Connection.ToCharBuffer(text, 'ǔ', 466);
-
-            chars = ((char[])buffer);
+            chars = Connection.ToCharBuffer(text, 'ǔ', 466);
 
             // Exactly one output byte per UTF-16 unit, so the result length always equals
             // chars.Length.

@@ -260,10 +260,9 @@ namespace Custom.GarraTo
             // + '5'(53) + '0'(48) = 149, and 149 % 100 = 49, so the frame is STX "05" "0" "49"
             // ETX.
             int checksum = 0;
-            foreach (var b in msgWriteCount.ToString())
+            foreach (var b in msgWriteCount)
             {
-                int byteVal = b;
-                checksum += byteVal;
+                checksum += b;
             }
             checksum += zero;
             foreach (char c in commandText)
@@ -773,24 +772,24 @@ namespace Custom.GarraTo
                     // the response.
                     switch (replyBytes[i])
                     {
-                        case (byte)2://STX
+                        case 2://STX
                             if (CharSTX != 0)
                                 commandResponseStr.Append(CharSTX);
                             break;
 
-                        case (byte)3://ETX
+                        case 3://ETX
                             if (CharETX != 0)
                                 commandResponseStr.Append(CharETX);
                             break;
 
-                        case (byte)6://ACK
+                        case 6://ACK
                             if (CharACK != 0)
                                 commandResponseStr.Append(CharACK);
                             break;
 
                         // Both byte 21 and byte 4 are shown as CharNACK.
-                        case (byte)21:
-                        case (byte)4://NACK
+                        case 21:
+                        case 4://NACK
                             if (CharNACK != 0)
                                 commandResponseStr.Append(CharNACK);
                             break;

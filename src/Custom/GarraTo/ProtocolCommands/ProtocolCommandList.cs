@@ -155,7 +155,7 @@ namespace Custom.GarraTo.ProtocolCommands
                 // Blank lines, the "[Commands]" header, lines shorter than four characters and
                 // lines that do not start with a four-character name yield null and are dropped.
                 if (oCommand != null)
-                    oList.Add(oCommand as ProtocolCommand);
+                    oList.Add(oCommand);
 
                 nIndex++;
             }
@@ -251,7 +251,7 @@ namespace Custom.GarraTo.ProtocolCommands
             if (oRegex.IsMatch(sLocalValue))
                 oLocalCommand.Timeout = Convert.ToInt32(sLocalValue);
 
-            return oLocalCommand as ProtocolCommand;
+            return oLocalCommand;
         }
 
         /// <summary>
@@ -277,7 +277,7 @@ namespace Custom.GarraTo.ProtocolCommands
                         {
                             AppLog.LogMessageOnFile(string.Format("Real Command {0}", oFileCommands[index].Command, oFileCommands[index].ResponseLength, oFileCommands[index].ResponseOnTimeout, oFileCommands[index].Timeout));
 
-                            return oFileCommands[index] as ProtocolCommand;
+                            return oFileCommands[index];
                         }
                     }
                 }
@@ -291,7 +291,7 @@ namespace Custom.GarraTo.ProtocolCommands
                 {
                     AppLog.LogMessageOnFile(string.Format("Real Command {0}", oBuiltInCommands[index].Command, oBuiltInCommands[index].ResponseLength, oBuiltInCommands[index].ResponseOnTimeout, oBuiltInCommands[index].Timeout));
 
-                    return oBuiltInCommands[index] as ProtocolCommand;
+                    return oBuiltInCommands[index];
                 }
             }
 
