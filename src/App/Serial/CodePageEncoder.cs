@@ -390,7 +390,7 @@ namespace App.Serial
             return result;
         }
 
-        public static short EncodeCodePoint(int value)
+        public static short DecodeByte(int value)
         {
             short result = 0;
 

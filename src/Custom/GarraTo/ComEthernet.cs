@@ -214,7 +214,7 @@ namespace Custom.GarraTo
                 throw new TimeoutException($"Нет ответа на команду '{command}'");
             }
 
-            responseByte = CodePageEncoder.EncodeCodePoint(netStream.ReadByte());
+            responseByte = CodePageEncoder.DecodeByte(netStream.ReadByte());
             byteList.Add(Convert.ToByte(responseByte));
 
             // A first byte of 0x06 marks the command as acknowledged; only then is the command's
@@ -251,7 +251,7 @@ namespace Custom.GarraTo
                         break;
                     }
 
-                    responseByte = CodePageEncoder.EncodeCodePoint(netStream.ReadByte());
+                    responseByte = CodePageEncoder.DecodeByte(netStream.ReadByte());
                     byteList.Add(Convert.ToByte(responseByte));
 
                     if (responseByte == 3)
@@ -288,7 +288,7 @@ namespace Custom.GarraTo
                     if (netStream.DataAvailable)
                     {
                         idleCount = 0;
-                        responseByte = CodePageEncoder.EncodeCodePoint(netStream.ReadByte());
+                        responseByte = CodePageEncoder.DecodeByte(netStream.ReadByte());
                         bytesRead++;
                         byteList.Add(Convert.ToByte(responseByte));
                     }
@@ -328,7 +328,7 @@ namespace Custom.GarraTo
                     if (netStream.DataAvailable)
                     {
                         idleCount = 0;
-                        responseByte = CodePageEncoder.EncodeCodePoint(netStream.ReadByte());
+                        responseByte = CodePageEncoder.DecodeByte(netStream.ReadByte());
                         bytesRead++;
                         byteList.Add(Convert.ToByte(responseByte));
                     }
