@@ -12,7 +12,7 @@ using Custom;
 
 namespace Custom.GarraTo
 {
-    internal sealed partial class ComSerial
+    internal sealed class ComSerial
     {
         public event NotificationHandler PortStatusChangedEvent
         {
